@@ -55,10 +55,8 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller.Tests
             }
         }
 
-        void PutDownInstall(string version)
+        void PutDownEntry(string version)
         {
-            Directory.CreateDirectory(Installed);
-            File.WriteAllText(Path.Combine(Installed, "icon.png"), "");
             Directory.CreateDirectory(Entry);
             new XElement("values",
                 Value("DisplayName", "string", "Icon Library"),
@@ -72,10 +70,62 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller.Tests
             return new XElement("value", new XAttribute("name", name), new XAttribute("type", type), value);
         }
 
+        string[] Values(string key)
+        {
+            return XDocument.Load(Path.Combine(key, "values.xml")).Root.Elements("value")
+                .Select(v => v.Attribute("name").Value + " " + v.Attribute("type").Value + " " + v.Value).OrderBy(v => v).ToArray();
+        }
+
+        [Fact]
+        public void InstallPutsTheIconsInPlaceAndRegistersTheProduct()
+        {
+            Run();
+            Assert.Equal(new[] { "blank-16.png", "blank-32.png" }, Directory.GetFiles(Installed).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[]
+            {
+                "DisplayName string Icon Library",
+                "DisplayVersion string 1.0.10",
+                "EstimatedSize int 16",
+                @"InstallLocation expand %USERPROFILE%\Documents\Icon Library",
+                "Publisher string GrapeCity",
+            }, Values(Entry));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(home, "temp")));
+            Assert.Contains("Iconlibrary not present in machine", Log);
+        }
+
+        [Fact]
+        public void InstallSkipsTheSameVersion()
+        {
+            Run();
+            Directory.Delete(Installed, true);
+            Run();
+            Assert.False(Directory.Exists(Installed));
+            Assert.Contains("Instaled version is greater or equal to currentversion", Log);
+        }
+
+        [Fact]
+        public void InstallReplacesAnOlderVersionComparedAsNumbers()
+        {
+            PutDownEntry("1.0.9");
+            Run();
+            Assert.True(Directory.Exists(Installed));
+            Assert.Contains("DisplayVersion string 1.0.10", Values(Entry));
+            Assert.DoesNotContain(Values(Entry), v => v.StartsWith("Comments"));
+            Assert.Contains("Instaled version is less than currentversion", Log);
+        }
+
+        [Fact]
+        public void InstallOnA32BitMachineRegistersOutsideWow6432Node()
+        {
+            Run(processor: "x86 Family 6 Model 8 Stepping 10, GenuineIntel");
+            Assert.True(File.Exists(Path.Combine(EntryUnder("software"), "values.xml")));
+            Assert.False(Directory.Exists(Entry));
+        }
+
         [Fact]
         public void UninstallRemovesTheInstalledFolderAndItsEntry()
         {
-            PutDownInstall("1.0.10");
+            Run();
             Run("-u");
             Assert.False(Directory.Exists(Installed));
             Assert.False(Directory.Exists(Installed + ".uninstalling"));
@@ -86,10 +136,10 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller.Tests
         [Fact]
         public void UninstallKeepsFolderAndEntryWhenTheRenameFails()
         {
-            PutDownInstall("1.0.10");
+            Run();
             File.WriteAllText(Installed + ".uninstalling", "in the way");
             Run("-u");
-            Assert.True(File.Exists(Path.Combine(Installed, "icon.png")));
+            Assert.True(File.Exists(Path.Combine(Installed, "blank-16.png")));
             Assert.True(File.Exists(Path.Combine(Entry, "values.xml")));
             Assert.Contains("Error In Renaming directory", Log);
         }
