@@ -181,8 +181,8 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
             if (File.Exists(exe))
             {
                 Process exeprocess = new Process();
-                // Exited is raised only when EnableRaisingEvents is set, and _runsuccess depends
-                // on that handler.
+                // Exited is raised only when EnableRaisingEvents is set. It can run after WaitForExit
+                // returns, so the exit code is read again after the wait.
                 exeprocess.EnableRaisingEvents = true;
                 exeprocess.Exited += new EventHandler(exeprocess_Exited);
                 exeprocess.ErrorDataReceived += new DataReceivedEventHandler(exeprocess_ErrorDataReceived);
@@ -192,6 +192,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                 exeprocess.StartInfo = exeprocessinfo;
                 exeprocess.Start();
                 exeprocess.WaitForExit();
+                _runsuccess = exeprocess.ExitCode == 0;
 
             }
         }
@@ -203,7 +204,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
 
         static void exeprocess_Exited(object sender, EventArgs e)
         {
-            _runsuccess = true;
+            _runsuccess = ((Process)sender).ExitCode == 0;
         }
 
         static void Unzip(string zpfl, string outloc, string svnzpexe)
@@ -226,12 +227,13 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                 processInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.Start();
                 process.WaitForExit();
+                _unzipsuccess = process.ExitCode == 0;
             }
         }
 
         static void process_Exited(object sender, EventArgs e)
         {
-            _unzipsuccess = true;
+            _unzipsuccess = ((Process)sender).ExitCode == 0;
         }
         static void process_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {

@@ -37,13 +37,17 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller.Tests
             return Path.Combine(Registry, "LocalMachine", software, UninstallKey, "iconlibrary");
         }
 
-        void Run(string args = "", string processor = null)
+        void Run(string args = "", string processor = null, string path = null)
         {
             var info = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs/windows-host.sh") + "\" " + args) { UseShellExecute = false };
             info.EnvironmentVariables["HOME"] = home;
             info.EnvironmentVariables["temp"] = Path.Combine(home, "temp");
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
             info.EnvironmentVariables.Remove("PROCESSOR_IDENTIFIER");
+            if (path != null)
+            {
+                info.EnvironmentVariables["PATH"] = path + ":" + info.EnvironmentVariables["PATH"];
+            }
             if (processor != null)
             {
                 info.EnvironmentVariables["PROCESSOR_IDENTIFIER"] = processor;
@@ -112,6 +116,25 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller.Tests
             Assert.Contains("DisplayVersion string 1.0.10", Values(Entry));
             Assert.DoesNotContain(Values(Entry), v => v.StartsWith("Comments"));
             Assert.Contains("Instaled version is less than currentversion", Log);
+        }
+
+        [Fact]
+        public void InstallRegistersNothingWhenTheSetupProgramFails()
+        {
+            File.WriteAllText(Installed, "in the way");
+            Run();
+            Assert.False(Directory.Exists(Entry));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(home, "temp")));
+        }
+
+        [Fact]
+        public void InstallRegistersNothingWhenTheUnzipFails()
+        {
+            File.WriteAllText(Path.Combine(home, "7zz"), "#!/bin/sh\n/usr/bin/7zz \"$@\"\nexit 2\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(home, "7zz") + "\"").WaitForExit();
+            Run(path: home);
+            Assert.False(Directory.Exists(Installed));
+            Assert.False(Directory.Exists(Entry));
         }
 
         [Fact]
