@@ -82,6 +82,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                 {
                     StreamReader reader = new StreamReader(stream);
                     doc = XDocument.Load(reader);
+                    reader.Close();
                     Global.ProductXml = doc;
                 }
             }
@@ -240,7 +241,9 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                             Global.GCCntanrs.Add(new GrapeCityContainer() { ProductName = productKey.GetValue("DisplayName") as string, Version = productKey.GetValue("DisplayVersion") as string });
 
                         }
+                        productKey.Close();
                     }
+                    key.Close();
                 }
                 catch (Exception e)
                 {
@@ -259,7 +262,9 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                         {
                             Global.GCCntanrs.Add(new GrapeCityContainer() { ProductName = productKey.GetValue("DisplayName") as string, Version = productKey.GetValue("DisplayVersion") as string });
                         }
+                        productKey.Close();
                     }
+                    key.Close();
                 }
                 catch (Exception e)
                 {

@@ -116,6 +116,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
             {
                 StreamReader reader = new StreamReader(stream);
                 XDocument doc = XDocument.Load(reader);
+                reader.Close();
                 XElement controReg = doc.Root.Descendants("ControlRegistry").FirstOrDefault();
                 string regPath = CheckIf64() ? @"SOFTWARE\Wow6432Node" : "SOFTWARE";
                 regPath += @"\Microsoft\Windows\CurrentVersion\Uninstall";
@@ -126,11 +127,12 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                     RegistryKey entry = key.OpenSubKey(regentry);
                     if (entry != null)
                     {
+                        entry.Close();
                         // An existing entry is dropped first so values from an earlier install do
                         // not survive.
                         key.DeleteSubKeyTree(regentry);
                     }
-                    key.CreateSubKey(regentry);
+                    key.CreateSubKey(regentry).Close();
                     RegistryKey entry2 = key.OpenSubKey(regentry, true);
 
                     if (controReg.Descendants("Key") != null && controReg.Descendants("Key").Count() > 0)
@@ -153,6 +155,8 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                             }
                         }
                     }
+                    entry2.Close();
+                    key.Close();
                 }
             }
         }
@@ -265,6 +269,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
             string outmdulloc = string.IsNullOrEmpty(outrnm) ? Path.Combine(dir, rnm) : Path.Combine(dir, outrnm);
             if (stream != null)
             {
+                FileStream writer = null;
                 try
                 {
                     if (Directory.Exists(dir))
@@ -277,7 +282,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                             }
                             catch { return false; }
                         }
-                        FileStream writer = new FileStream(outmdulloc, System.IO.FileMode.Create);
+                        writer = new FileStream(outmdulloc, System.IO.FileMode.Create);
                         // The resource is copied in 8192-byte chunks.
                         int Length = 8192;
                         int bytesRead = 0;
@@ -301,6 +306,10 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                 }
                 catch (Exception)
                 {
+                    if (writer != null)
+                    {
+                        writer.Close();
+                    }
                     isok = false;
                 }
             }
