@@ -40,8 +40,8 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
             bool is64 = false;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", false))
             {
-                string PID = key.GetValue("Identifier").ToString();
-                if (PID.Contains("x86"))
+                string identifier = key.GetValue("Identifier").ToString();
+                if (identifier.Contains("x86"))
                 {
                     is64 = false;
                 }
@@ -55,9 +55,9 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
         /// An unknown base gives "", so Path.Combine yields a relative path. BackUpFolders then
         /// skips it because it is not rooted.
         /// </summary>
-        public static string GetDecodedBase(string bsval)
+        public static string GetDecodedBase(string baseName)
         {
-            switch (bsval)
+            switch (baseName)
             {
                 case "MyDocuments":
                     return Environment.GetFolderPath(Environment.SpecialFolder.Personal);
@@ -179,23 +179,23 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
         {
             MiscOps.GetProductXml();
             MiscOps.GetGCInstalls();
-            var prd = Global.ProductXml.Root.Descendants("Product").FirstOrDefault().Descendants("ControlRegistry").FirstOrDefault().Descendants("Key").Where(k => k.Attribute("name").Value == "DisplayName").FirstOrDefault();
-            string prdnm = prd.Attribute("value").Value;
+            var nameKey = Global.ProductXml.Root.Descendants("Product").FirstOrDefault().Descendants("ControlRegistry").FirstOrDefault().Descendants("Key").Where(k => k.Attribute("name").Value == "DisplayName").FirstOrDefault();
+            string productName = nameKey.Attribute("value").Value;
 
-            var curver = Global.ProductXml.Root.Descendants("Product").FirstOrDefault().Descendants("ControlRegistry").FirstOrDefault().Descendants("Key").Where(k => k.Attribute("name").Value == "DisplayVersion").FirstOrDefault();
-            string curverstr = curver.Attribute("value").Value;
+            var versionKey = Global.ProductXml.Root.Descendants("Product").FirstOrDefault().Descendants("ControlRegistry").FirstOrDefault().Descendants("Key").Where(k => k.Attribute("name").Value == "DisplayVersion").FirstOrDefault();
+            string currentVersion = versionKey.Attribute("value").Value;
 
             // Only the first matching entry is compared when the same name is registered more than
             // once.
-            var gcinsts = Global.GCCntanrs.Where(g => g.ProductName == prdnm);
-            if (gcinsts == null || gcinsts.Count() == 0)
+            var installs = Global.GCContainers.Where(g => g.ProductName == productName);
+            if (installs == null || installs.Count() == 0)
             {
                 AddToLog("Iconlibrary not present in machine", "");
                 return true;
             }
-            Version instver = new Version(gcinsts.FirstOrDefault().Version);
+            Version instver = new Version(installs.FirstOrDefault().Version);
             AddToLog("Iconlibrary Already Installed. Version ", instver.ToString());
-            Version checkver = new Version(curverstr);
+            Version checkver = new Version(currentVersion);
             AddToLog("Current Version ", checkver.ToString());
             if (instver < checkver)
             {
@@ -215,9 +215,9 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
         /// </summary>
         internal static List<GrapeCityContainer> GetGCInstalls()
         {
-            if (Global.GCCntanrs == null)
+            if (Global.GCContainers == null)
             {
-                Global.GCCntanrs = new List<GrapeCityContainer>();
+                Global.GCContainers = new List<GrapeCityContainer>();
                 RegistryKey key;
                 string regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
                 if (CheckIf64())
@@ -238,7 +238,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                         {
                             // Entries are kept even when DisplayName is null. They simply never
                             // match in IsInstallable.
-                            Global.GCCntanrs.Add(new GrapeCityContainer() { ProductName = productKey.GetValue("DisplayName") as string, Version = productKey.GetValue("DisplayVersion") as string });
+                            Global.GCContainers.Add(new GrapeCityContainer() { ProductName = productKey.GetValue("DisplayName") as string, Version = productKey.GetValue("DisplayVersion") as string });
 
                         }
                         productKey.Close();
@@ -260,7 +260,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
 
                         if (publisher != null && publisher.Contains("GrapeCity"))
                         {
-                            Global.GCCntanrs.Add(new GrapeCityContainer() { ProductName = productKey.GetValue("DisplayName") as string, Version = productKey.GetValue("DisplayVersion") as string });
+                            Global.GCContainers.Add(new GrapeCityContainer() { ProductName = productKey.GetValue("DisplayName") as string, Version = productKey.GetValue("DisplayVersion") as string });
                         }
                         productKey.Close();
                     }
@@ -272,7 +272,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                     AddToLog("Error", e.Message);
                 }
             }
-            return Global.GCCntanrs;
+            return Global.GCContainers;
         }
 
         /// <summary>

@@ -117,13 +117,13 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                 StreamReader reader = new StreamReader(stream);
                 XDocument doc = XDocument.Load(reader);
                 reader.Close();
-                XElement controReg = doc.Root.Descendants("ControlRegistry").FirstOrDefault();
+                XElement controlReg = doc.Root.Descendants("ControlRegistry").FirstOrDefault();
                 string regPath = CheckIf64() ? @"SOFTWARE\Wow6432Node" : "SOFTWARE";
                 regPath += @"\Microsoft\Windows\CurrentVersion\Uninstall";
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(regPath, true);
                 if (key != null)
                 {
-                    string regentry = controReg.Attribute("ControlPanelEntry").Value;
+                    string regentry = controlReg.Attribute("ControlPanelEntry").Value;
                     RegistryKey entry = key.OpenSubKey(regentry);
                     if (entry != null)
                     {
@@ -135,9 +135,9 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                     key.CreateSubKey(regentry).Close();
                     RegistryKey entry2 = key.OpenSubKey(regentry, true);
 
-                    if (controReg.Descendants("Key") != null && controReg.Descendants("Key").Count() > 0)
+                    if (controlReg.Descendants("Key") != null && controlReg.Descendants("Key").Count() > 0)
                     {
-                        foreach (XElement elem in controReg.Descendants("Key"))
+                        foreach (XElement elem in controlReg.Descendants("Key"))
                         {
                             switch (elem.Attribute("type").Value)
                             {
@@ -165,8 +165,8 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
             bool is64 = false;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", false))
             {
-                string PID = key.GetValue("Identifier").ToString();
-                if (PID.Contains("x86"))
+                string identifier = key.GetValue("Identifier").ToString();
+                if (identifier.Contains("x86"))
                 {
                     is64 = false;
                 }
@@ -211,19 +211,19 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
             _runsuccess = ((Process)sender).ExitCode == 0;
         }
 
-        static void Unzip(string zpfl, string outloc, string svnzpexe)
+        static void Unzip(string zipFile, string outputFolder, string sevenZipExe)
         {
-            if (File.Exists(zpfl))
+            if (File.Exists(zipFile))
             {
                 Process process = new Process();
                 process.EnableRaisingEvents = true;
                 process.Exited += new EventHandler(process_Exited);
                 process.ErrorDataReceived += new DataReceivedEventHandler(process_ErrorDataReceived);
                 ProcessStartInfo processInfo = new ProcessStartInfo();
-                processInfo.FileName = svnzpexe;
+                processInfo.FileName = sevenZipExe;
                 // Produces x "archive" -o"dir", extracting with paths kept into the output folder.
                 // The quotes allow spaces in either path.
-                processInfo.Arguments = "x \"" + zpfl + "\" -o\"" + outloc + "\"";
+                processInfo.Arguments = "x \"" + zipFile + "\" -o\"" + outputFolder + "\"";
                 process.StartInfo = processInfo;
                 // These settings still apply after the StartInfo assignment because processInfo is
                 // the same object.
@@ -261,12 +261,12 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                 return false;
             }
         }
-        static internal bool ExtractResourceByName(string dir, string rnm, string outrnm = "")
+        static internal bool ExtractResourceByName(string dir, string resourceName, string outputName = "")
         {
             bool isok = true;
-            var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(rnm);
+            var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
             // With no output name, the resource's full manifest name becomes the file name.
-            string outmdulloc = string.IsNullOrEmpty(outrnm) ? Path.Combine(dir, rnm) : Path.Combine(dir, outrnm);
+            string outputPath = string.IsNullOrEmpty(outputName) ? Path.Combine(dir, resourceName) : Path.Combine(dir, outputName);
             if (stream != null)
             {
                 FileStream writer = null;
@@ -274,15 +274,15 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                 {
                     if (Directory.Exists(dir))
                     {
-                        if (File.Exists(outmdulloc))
+                        if (File.Exists(outputPath))
                         {
                             try
                             {
-                                File.Delete(outmdulloc);
+                                File.Delete(outputPath);
                             }
                             catch { return false; }
                         }
-                        writer = new FileStream(outmdulloc, System.IO.FileMode.Create);
+                        writer = new FileStream(outputPath, System.IO.FileMode.Create);
                         // The resource is copied in 8192-byte chunks.
                         int Length = 8192;
                         int bytesRead = 0;

@@ -11,6 +11,6 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller.Variables
     {
         internal static XDocument ProductXml { get; set; }
         internal static string InstallLog { get; set; }
-        internal static List<GrapeCityContainer> GCCntanrs { get; set; }
+        internal static List<GrapeCityContainer> GCContainers { get; set; }
     }
 }
