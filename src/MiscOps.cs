@@ -76,14 +76,12 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
             if (Global.ProductXml == null)
             {
                 var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("GrapeCity.Installers.C1ImageLibraryInstaller.Product.xml");
-                XDocument doc = null;
 
                 if (stream != null)
                 {
                     StreamReader reader = new StreamReader(stream);
-                    doc = XDocument.Load(reader);
+                    Global.ProductXml = XDocument.Load(reader);
                     reader.Close();
-                    Global.ProductXml = doc;
                 }
             }
         }

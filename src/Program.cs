@@ -36,9 +36,9 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                     string locstr = "";
                     bool tempisthere = CreateTempLoc(out locstr);
                     //Extratec zip to temp location
-                    bool is7zxtracted = tempisthere && ExtractResourceByName(locstr, "GrapeCity.Installers.C1ImageLibraryInstaller._7zip.7za.exe", "7zip.exe");
-                    bool is7zipxtracted = is7zxtracted && ExtractResourceByName(locstr, "GrapeCity.Installers.C1ImageLibraryInstaller.Product.C1Imagery-Icons.7z", "Icons.7z");
-                    if (tempisthere && is7zxtracted && is7zipxtracted)
+                    bool is7zipExtracted = tempisthere && ExtractResourceByName(locstr, "GrapeCity.Installers.C1ImageLibraryInstaller._7zip.7za.exe", "7zip.exe");
+                    bool isIconsExtracted = is7zipExtracted && ExtractResourceByName(locstr, "GrapeCity.Installers.C1ImageLibraryInstaller.Product.C1Imagery-Icons.7z", "Icons.7z");
+                    if (tempisthere && is7zipExtracted && isIconsExtracted)
                     {
                         Unzip(Path.Combine(locstr, "Icons.7z"), locstr, Path.Combine(locstr, "7zip.exe"));
                         if (_unzipsuccess)
@@ -192,7 +192,7 @@ namespace GrapeCity.Installers.C1ImageLibraryInstaller
                 exeprocess.ErrorDataReceived += new DataReceivedEventHandler(exeprocess_ErrorDataReceived);
                 ProcessStartInfo exeprocessinfo = new ProcessStartInfo();
                 exeprocessinfo.FileName = exe;
-                exeprocessinfo.Arguments = @args;
+                exeprocessinfo.Arguments = args;
                 exeprocess.StartInfo = exeprocessinfo;
                 exeprocess.Start();
                 exeprocess.WaitForExit();
